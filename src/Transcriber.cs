@@ -76,16 +76,16 @@ sealed class Transcriber : IDisposable
         response.EnsureSuccessStatusCode();
         var total = response.Content.Headers.ContentLength;
 
-        await using (var src = await response.Content.ReadAsStreamAsync())
-        await using (var dst = File.Create(partial))
+        using (var src = await response.Content.ReadAsStreamAsync())
+        using (var dst = File.Create(partial))
         {
             var buffer = new byte[64 * 1024];
             long done = 0;
             int lastPercent = -1;
             int read;
-            while ((read = await src.ReadAsync(buffer)) > 0)
+            while ((read = await src.ReadAsync(buffer, 0, buffer.Length)) > 0)
             {
-                await dst.WriteAsync(buffer.AsMemory(0, read));
+                await dst.WriteAsync(buffer, 0, read);
                 done += read;
                 // Progress percentages are reported only when the length is known and positive,
                 // and only when the whole percent changes. With total = 200,000,000, done =
@@ -103,7 +103,8 @@ sealed class Transcriber : IDisposable
         }
 
         // The streams are closed by now, and any existing file at the final path is overwritten.
-        File.Move(partial, path, overwrite: true);
+        File.Delete(path);
+        File.Move(partial, path);
     }
 
     /// <summary>

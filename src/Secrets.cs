@@ -1,0 +1,31 @@
+/*
+ * Small secrets (the Anthropic API key) kept in secrets.bin in the app's data folder, as
+ * name-tab-value lines encrypted with ProtectedData for the current user.
+ */
+using System.Security.Cryptography;
+using System.Text;
+
+namespace Speakpad;
+
+static class Secrets
+{
+    static string FilePath => Path.Combine(AppPaths.Data, "secrets.bin");
+
+    static Dictionary<string, string> ReadAll()
+    {
+        if (!File.Exists(FilePath)) return new();
+        var text = Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(FilePath), null, DataProtectionScope.CurrentUser));
+        return text.Split('\n').Where(l => l.Contains('\t')).ToDictionary(l => l.Substring(0, l.IndexOf('\t')), l => l.Substring(l.IndexOf('\t') + 1));
+    }
+
+    /// <summary>The stored value, or null when nothing is stored under the name.</summary>
+    public static string? Get(string name) => ReadAll().TryGetValue(name, out var value) ? value : null;
+
+    public static void Set(string name, string value)
+    {
+        var all = ReadAll();
+        all[name] = value;
+        var text = string.Join("\n", all.Select(p => p.Key + "\t" + p.Value));
+        File.WriteAllBytes(FilePath, ProtectedData.Protect(Encoding.UTF8.GetBytes(text), null, DataProtectionScope.CurrentUser));
+    }
+}
