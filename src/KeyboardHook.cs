@@ -1,8 +1,5 @@
-/*
- * The low-level keyboard hook (user32 WH_KEYBOARD_LL) that hands every key down and up to the
- * app, which says whether to swallow it, and Type, which sends text to the focused app as
- * Unicode key events with SendInput.
- */
+// The low-level keyboard hook (user32 WH_KEYBOARD_LL): every key down and up goes to the app, which
+// says whether to swallow it. Type sends text to the focused app as Unicode key events.
 using System.Runtime.InteropServices;
 
 namespace Speakpad;
@@ -21,27 +18,16 @@ sealed class KeyboardHook : IDisposable
     [DllImport("user32.dll", SetLastError = true)]
     static extern uint SendInput(uint count, Input[] inputs, int size);
 
-    [StructLayout(LayoutKind.Sequential)]
-    struct Input
-    {
-        public int Type;
-        public KeybdInput Ki;
-    }
+    struct Input { public int Type; public KeybdInput Ki; }
 
+    // Padding: the union in INPUT is as large as MOUSEINPUT.
     [StructLayout(LayoutKind.Sequential)]
-    struct KeybdInput
-    {
-        public ushort Vk, Scan;
-        public uint Flags, Time;
-        public IntPtr ExtraInfo;
-        public long Padding;   // the union in INPUT is as large as MOUSEINPUT
-    }
+    struct KeybdInput { public ushort Vk, Scan; public uint Flags, Time; public IntPtr ExtraInfo; public long Padding; }
 
     readonly Func<int, bool, bool> _onKey;
     readonly HookProc _proc;   // kept in a field so the collector can't free it while Windows holds it
     IntPtr _hook;
 
-    /// <param name="onKey">Gets the virtual-key code and whether it went down; returns true to swallow it.</param>
     public KeyboardHook(Func<int, bool, bool> onKey)
     {
         _onKey = onKey;
@@ -61,7 +47,6 @@ sealed class KeyboardHook : IDisposable
         return CallNextHookEx(_hook, code, wParam, lParam);
     }
 
-    /// <summary>Types the text into whatever has focus, one Unicode key down and up per character.</summary>
     public static void Type(string text)
     {
         var inputs = new Input[text.Length * 2];

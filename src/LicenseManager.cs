@@ -1,9 +1,5 @@
-/*
- * The licence: a free trial counted from the first run, then a key that only the licence server
- * can activate. The trial start, the activated key and the developer-mode flag are kept in
- * license.xml in the app's data folder. SPEAKPAD_LICENSE_URL points the server calls elsewhere
- * (the stand-in in stubs/).
- */
+// The licence: a free trial from the first run, then a key that only the licence server can
+// activate. State is kept in license.xml in AppPaths.Data; SPEAKPAD_LICENSE_URL points the server elsewhere.
 using System.Diagnostics;
 using System.Net.Http;
 using System.Web.Script.Serialization;
@@ -16,13 +12,11 @@ public sealed class LicenseManager
     public enum State { Licensed, Trial, Expired }
 
     public const int TrialDays = 14;
-    const string CheckoutUrl = "https://speakpad.app/buy";
     static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
     static readonly XmlSerializer Serializer = new(typeof(Stored));
     static string FilePath => Path.Combine(AppPaths.Data, "license.xml");
     static string ServerUrl => Environment.GetEnvironmentVariable("SPEAKPAD_LICENSE_URL") ?? "https://speakpad.app/api/license";
 
-    /// <summary>What license.xml holds.</summary>
     public sealed class Stored
     {
         public DateTime TrialStart { get; set; }
@@ -35,13 +29,8 @@ public sealed class LicenseManager
 
     public LicenseManager()
     {
-        if (File.Exists(FilePath))
-            using (var file = File.OpenRead(FilePath)) _stored = (Stored)Serializer.Deserialize(file);
-        else
-        {
-            _stored = new Stored { TrialStart = DateTime.UtcNow };
-            Save();
-        }
+        if (!File.Exists(FilePath)) { _stored = new Stored { TrialStart = DateTime.UtcNow }; Save(); }
+        else using (var file = File.OpenRead(FilePath)) _stored = (Stored)Serializer.Deserialize(file);
     }
 
     public State Status => _stored.Key != null && _stored.Activation != null ? State.Licensed
@@ -52,33 +41,21 @@ public sealed class LicenseManager
 
     public string MaskedKey => _stored.Key is { Length: > 4 } key ? "•••• " + key.Substring(key.Length - 4) : "";
 
-    /// <summary>The last word from an activation or deactivation, shown under the licence section.</summary>
     public string? Message { get; private set; }
 
     public bool DevModeActive => _stored.DevMode;
 
-    public void ExitDevMode()
-    {
-        _stored.DevMode = false;
-        Save();
-    }
+    public void ExitDevMode() { _stored.DevMode = false; Save(); }
 
-    public void OpenCheckout() => OpenUrl(CheckoutUrl);
+    public void OpenCheckout() => OpenUrl("https://speakpad.app/buy");
 
     public async Task ActivateAsync(string key)
     {
         key = key.Trim();
-        if (key.Length == 0)
-        {
-            Message = "Enter your license key first.";
-            return;
-        }
+        if (key.Length == 0) { Message = "Enter your license key first."; return; }
         var (ok, reply) = await PostAsync("activate", key);
-        if (!ok)
-        {
-            Message = reply;
-            return;
-        }
+        Message = reply;
+        if (!ok) return;
         _stored.Key = key;
         _stored.Activation = reply;
         Save();
@@ -90,15 +67,11 @@ public sealed class LicenseManager
         if (_stored.Key == null) return;
         var (ok, reply) = await PostAsync("deactivate", _stored.Key);
         Message = ok ? "This PC has been deactivated." : reply;
-        _stored.Key = null;
-        _stored.Activation = null;
+        _stored.Key = _stored.Activation = null;
         Save();
     }
 
-    /// <summary>
-    /// Sends the key and this PC's name. A yes gives the server's activation; otherwise the
-    /// message to show.
-    /// </summary>
+    // Sends the key and this PC's name: the server's activation on a yes, else the message to show.
     static async Task<(bool Ok, string Reply)> PostAsync(string action, string key)
     {
         try
@@ -106,9 +79,8 @@ public sealed class LicenseManager
             var form = new FormUrlEncodedContent(new Dictionary<string, string> { ["key"] = key, ["machine"] = Environment.MachineName });
             using var response = await Http.PostAsync(ServerUrl.TrimEnd('/') + "/" + action, form);
             var body = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(await response.Content.ReadAsStringAsync());
-            return response.IsSuccessStatusCode
-                ? (true, body.TryGetValue("activation", out var a) ? a?.ToString() ?? "" : "")
-                : (false, body.TryGetValue("error", out var e) ? e?.ToString() ?? "" : "The license server said no.");
+            var ok = response.IsSuccessStatusCode;
+            return (ok, body.TryGetValue(ok ? "activation" : "error", out var v) ? v?.ToString() ?? "" : "The license server said no.");
         }
         catch (Exception e)
         {
@@ -122,7 +94,7 @@ public sealed class LicenseManager
         Serializer.Serialize(file, _stored);
     }
 
-    /// <summary>Opens a web page or settings page with the shell; nothing happens where nothing can open it.</summary>
+    // Opens a page with the shell; nothing happens where nothing can open it.
     public static void OpenUrl(string url)
     {
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }

@@ -1,8 +1,5 @@
-/*
- * The tray app: owns the settings, licence, speech model, recorder and keyboard hook, shows the
- * tray icon and its menu, and runs dictation while the trigger key is held. Key events arrive on
- * the hook's thread; anything that touches WinForms or the recorder is posted to the UI thread.
- */
+// The tray app: owns settings, licence, model, recorder and keyboard hook, and runs dictation while
+// the trigger is held. Keys arrive on the hook's thread; what touches WinForms is posted to _ui.
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -35,7 +32,6 @@ sealed class TrayApp : ApplicationContext
             Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath), Text = "Speakpad",
             ContextMenuStrip = menu, Visible = true,
         };
-        _tray.DoubleClick += (_, _) => ShowSettings();
         _hook = new KeyboardHook(OnKey);
         _ = LoadModelAsync();
     }
@@ -60,11 +56,7 @@ sealed class TrayApp : ApplicationContext
 
     string ReadyText => $"Ready – hold {KeyNames.Name(Settings.TriggerVk)} to dictate";
 
-    void SetStatus(string text)
-    {
-        StatusText = text;
-        StatusChanged?.Invoke();
-    }
+    void SetStatus(string text) { StatusText = text; StatusChanged?.Invoke(); }
 
     public async Task LoadModelAsync()
     {
@@ -79,23 +71,19 @@ sealed class TrayApp : ApplicationContext
         }
     }
 
-    /// <summary>The next key pressed becomes the trigger; Esc keeps the old one. done runs either way.</summary>
+    // The next key pressed becomes the trigger; Esc keeps the old one. done runs either way.
     public void CaptureHotkey(Action<int> done) => _capture = done;
 
     public void CancelHotkeyCapture() => _capture = null;
 
-    /// <summary>Called by the hook for every key; returns true to swallow it.</summary>
+    // Called by the hook for every key; true swallows it.
     bool OnKey(int vk, bool down)
     {
         if (_capture is { } done)
         {
             if (!down) return false;
             _capture = null;
-            if (vk != 0x1B)
-            {
-                Settings.TriggerVk = vk;
-                Settings.Save();
-            }
+            if (vk != 0x1B) { Settings.TriggerVk = vk; Settings.Save(); }
             done(vk);
             return true;
         }
