@@ -2,7 +2,6 @@ namespace Speakpad;
 
 static class AppPaths
 {
-    /// <summary>The app's folder under the user's application data, created on every access.</summary>
     public static string Data
     {
         get

@@ -1,10 +1,7 @@
-/*
- * The optional AI cleanup: sends the transcript to Claude through the Anthropic Messages API and
- * returns its tidied text. ANTHROPIC_BASE_URL points it elsewhere (the stand-in in stubs/). Any
- * failure gives back the raw transcript, as the Settings window promises.
- */
-using Anthropic;
-using Anthropic.Models.Messages;
+// The AI cleanup through the Anthropic Messages API; any failure gives back the raw transcript.
+using System.Net.Http;
+using System.Text;
+using System.Web.Script.Serialization;
 
 namespace Speakpad;
 
@@ -15,19 +12,29 @@ static class Cleanup
         + "capitalisation, and apply the speaker's own corrections such as \"no, I mean…\". "
         + "Reply with the cleaned text only.";
 
+    static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+
     public static async Task<string> PolishAsync(string transcript, string apiKey)
     {
         try
         {
-            var client = new AnthropicClient { ApiKey = apiKey, MaxRetries = 0 };
-            var message = await client.Messages.Create(new MessageCreateParams
+            var json = new JavaScriptSerializer();
+            var baseUrl = Environment.GetEnvironmentVariable("ANTHROPIC_BASE_URL") ?? "https://api.anthropic.com";
+            using var request = new HttpRequestMessage(HttpMethod.Post, baseUrl.TrimEnd('/') + "/v1/messages");
+            request.Headers.Add("x-api-key", apiKey);
+            request.Headers.Add("anthropic-version", "2023-06-01");
+            request.Content = new StringContent(json.Serialize(new
             {
-                Model = "claude-haiku-4-5",
-                MaxTokens = 1024,
-                System = Instruction,
-                Messages = [new UserMessageParam { Content = transcript }],
-            });
-            var text = string.Concat(message.Content.Select(block => block.TryPickText(out var t) ? t!.Text : ""));
+                model = "claude-haiku-4-5",
+                max_tokens = 1024,
+                system = Instruction,
+                messages = new[] { new { role = "user", content = transcript } },
+            }), Encoding.UTF8, "application/json");
+            using var response = await Http.SendAsync(request);
+            response.EnsureSuccessStatusCode();
+            var reply = json.Deserialize<Dictionary<string, object>>(await response.Content.ReadAsStringAsync());
+            var text = string.Concat(((System.Collections.IEnumerable)reply["content"]).Cast<Dictionary<string, object>>()
+                .Select(block => block.TryGetValue("text", out var t) ? t as string : ""));
             return text.Trim().Length > 0 ? text.Trim() : transcript;
         }
         catch

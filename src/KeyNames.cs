@@ -1,7 +1,3 @@
-/*
- * Readable names for Windows virtual-key codes, and which keys keep their usual job while they are
- * the dictation key.
- */
 using System.Windows.Forms;
 
 namespace Speakpad;
@@ -20,9 +16,6 @@ static class KeyNames
         _ => ((Keys)vk).ToString(),
     };
 
-    /// <summary>
-    /// The modifiers (Shift, Ctrl, Alt, Win) are passed on, since pressing another key while holding
-    /// one cancels dictation; every other trigger key is swallowed.
-    /// </summary>
+    // Modifiers keep their job as triggers (another key while holding one cancels); the rest are swallowed.
     public static bool PassesThrough(int vk) => vk is >= 0x10 and <= 0x12 or >= 0xA0 and <= 0xA5 or 0x5B or 0x5C;
 }

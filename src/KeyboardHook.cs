@@ -1,5 +1,4 @@
-// The low-level keyboard hook (user32 WH_KEYBOARD_LL): every key down and up goes to the app, which
-// says whether to swallow it. Type sends text to the focused app as Unicode key events.
+// The low-level keyboard hook: onKey says whether to swallow each key. Type sends Unicode key events.
 using System.Runtime.InteropServices;
 
 namespace Speakpad;

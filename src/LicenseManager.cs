@@ -1,5 +1,4 @@
-// The licence: a free trial from the first run, then a key that only the licence server can
-// activate. State is kept in license.xml in AppPaths.Data; SPEAKPAD_LICENSE_URL points the server elsewhere.
+// A trial from the first run, then a key only the licence server activates; kept in license.xml.
 using System.Diagnostics;
 using System.Net.Http;
 using System.Web.Script.Serialization;
@@ -71,7 +70,6 @@ public sealed class LicenseManager
         Save();
     }
 
-    // Sends the key and this PC's name: the server's activation on a yes, else the message to show.
     static async Task<(bool Ok, string Reply)> PostAsync(string action, string key)
     {
         try
@@ -94,7 +92,6 @@ public sealed class LicenseManager
         Serializer.Serialize(file, _stored);
     }
 
-    // Opens a page with the shell; nothing happens where nothing can open it.
     public static void OpenUrl(string url)
     {
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }

@@ -1,7 +1,4 @@
-/*
- * The whisper.cpp ggml models offered in the Settings window. Each is downloaded from BaseUrl,
- * which SPEAKPAD_MODEL_URL can point elsewhere (the stand-in in stubs/).
- */
+// The whisper.cpp models offered in Settings, downloaded from BaseUrl (SPEAKPAD_MODEL_URL overrides it).
 namespace Speakpad;
 
 sealed class ModelChoice
@@ -25,6 +22,5 @@ sealed class ModelChoice
     public string FileName => $"ggml-{Id}.bin";
     public string Url => BaseUrl.TrimEnd('/') + "/" + FileName;
 
-    /// <summary>The model with this Id, or the default (base.en) for an unknown one.</summary>
     public static ModelChoice ById(string? id) => All.FirstOrDefault(m => m.Id == id) ?? All[1];
 }

@@ -1,7 +1,3 @@
-/*
- * The entry point: starts the tray app on a single-threaded apartment and runs its message loop
- * until Quit.
- */
 using System.Windows.Forms;
 
 namespace Speakpad;

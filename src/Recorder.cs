@@ -1,7 +1,4 @@
-/*
- * Records 16 kHz, 16-bit mono PCM with winmm's waveIn functions into one buffer of up to two
- * minutes, and plays the start and stop sounds.
- */
+// Records 16 kHz 16-bit mono PCM with winmm waveIn into one buffer of up to two minutes; plays the sounds.
 using System.Runtime.InteropServices;
 using System.Text;
 
@@ -18,14 +15,7 @@ sealed class Recorder : IDisposable
     struct WaveHeader { public IntPtr Data; public int Length, Recorded; public IntPtr User; public int Flags, Loops; public IntPtr Next, Reserved; }
 
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Ansi)]
-    struct WaveInCaps
-    {
-        public short Mid, Pid;
-        public int Version;
-        [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string Name;
-        public int Formats;
-        public short Channels, Reserved;
-    }
+    struct WaveInCaps { public short Mid, Pid; public int Version; [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 32)] public string Name; public int Formats; public short Channels, Reserved; }
 
     [DllImport("winmm.dll")] static extern int waveInGetNumDevs();
     [DllImport("winmm.dll", CharSet = CharSet.Ansi)] static extern int waveInGetDevCaps(IntPtr id, ref WaveInCaps caps, int size);
@@ -43,10 +33,6 @@ sealed class Recorder : IDisposable
 
     public bool IsRecording => _handle != IntPtr.Zero;
 
-    /// <summary>
-    /// WAVE_MAPPER (the default input), unless avoidBluetooth is on and the default (the first
-    /// name) is Bluetooth: then the first other input.
-    /// </summary>
     public static int PickDevice(IReadOnlyList<string> names, bool avoidBluetooth)
     {
         static bool IsBluetooth(string name) =>
@@ -76,7 +62,6 @@ sealed class Recorder : IDisposable
         waveInStart(_handle);
     }
 
-    /// <summary>Stops recording and returns what was heard.</summary>
     public byte[] Stop()
     {
         if (!IsRecording) return Array.Empty<byte>();
@@ -92,11 +77,9 @@ sealed class Recorder : IDisposable
         return pcm;
     }
 
-    /// <summary>The device-connect sound when listening starts, disconnect when it stops.</summary>
     public static void PlaySound(bool start) =>
         PlaySound(start ? "DeviceConnect" : "DeviceDisconnect", IntPtr.Zero, 0x10001);   // SND_ALIAS | SND_ASYNC
 
-    /// <summary>Wraps 16-bit mono PCM in a 44-byte WAV header.</summary>
     public static MemoryStream ToWav(byte[] pcm, int rate)
     {
         var wav = new MemoryStream();

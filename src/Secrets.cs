@@ -1,7 +1,4 @@
-/*
- * Small secrets (the Anthropic API key) kept in secrets.bin in the app's data folder, as
- * name-tab-value lines encrypted with ProtectedData for the current user.
- */
+// Secrets as name-tab-value lines in secrets.bin, encrypted with ProtectedData for the current user.
 using System.Security.Cryptography;
 using System.Text;
 
@@ -18,7 +15,6 @@ static class Secrets
         return text.Split('\n').Where(l => l.Contains('\t')).ToDictionary(l => l.Substring(0, l.IndexOf('\t')), l => l.Substring(l.IndexOf('\t') + 1));
     }
 
-    /// <summary>The stored value, or null when nothing is stored under the name.</summary>
     public static string? Get(string name) => ReadAll().TryGetValue(name, out var value) ? value : null;
 
     public static void Set(string name, string value)

@@ -1,7 +1,4 @@
-/*
- * "Start Speakpad when Windows starts": the app's exe path under its name in the current user's
- * Run key.
- */
+// "Start with Windows": the exe path under the app's name in the current user's Run key.
 using System.Windows.Forms;
 using Microsoft.Win32;
 

@@ -1,5 +1,4 @@
-// The tray app: owns settings, licence, model, recorder and keyboard hook, and runs dictation while
-// the trigger is held. Keys arrive on the hook's thread; what touches WinForms is posted to _ui.
+// Keys arrive on the hook's thread; what touches WinForms is posted to _ui.
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -71,13 +70,11 @@ sealed class TrayApp : ApplicationContext
         }
     }
 
-    // The next key pressed becomes the trigger; Esc keeps the old one. done runs either way.
     public void CaptureHotkey(Action<int> done) => _capture = done;
 
     public void CancelHotkeyCapture() => _capture = null;
 
-    // Called by the hook for every key; true swallows it.
-    bool OnKey(int vk, bool down)
+    internal bool OnKey(int vk, bool down)
     {
         if (_capture is { } done)
         {
@@ -92,7 +89,7 @@ sealed class TrayApp : ApplicationContext
             if (down && _held && !_cancelled)
             {
                 _cancelled = true;
-                _ui.Post(_ => CancelDictation(), null);
+                _ui.Post(_ => _ = StopDictationAsync(false), null);
             }
             return false;
         }
@@ -105,7 +102,7 @@ sealed class TrayApp : ApplicationContext
         else if (!down && _held)
         {
             _held = false;
-            if (!_cancelled) _ui.Post(_ => _ = StopDictationAsync(), null);
+            if (!_cancelled) _ui.Post(_ => _ = StopDictationAsync(true), null);
         }
         return !KeyNames.PassesThrough(vk);
     }
@@ -131,15 +128,7 @@ sealed class TrayApp : ApplicationContext
         }
     }
 
-    void CancelDictation()
-    {
-        if (!Recorder.IsRecording) return;
-        Recorder.Stop();
-        if (Settings.SoundsEnabled) Recorder.PlaySound(false);
-        SetStatus(ReadyText);
-    }
-
-    async Task StopDictationAsync()
+    async Task StopDictationAsync(bool transcribe)
     {
         if (!Recorder.IsRecording) return;
         var pcm = Recorder.Stop();
@@ -147,7 +136,7 @@ sealed class TrayApp : ApplicationContext
         try
         {
             SetStatus("Transcribing…");
-            var text = await Transcriber.TranscribeAsync(pcm);
+            var text = transcribe ? await Transcriber.TranscribeAsync(pcm) : "";
             var key = Secrets.Get("anthropic-api-key");
             if (Settings.CleanupEnabled && !string.IsNullOrEmpty(text) && !string.IsNullOrEmpty(key))
                 text = await Cleanup.PolishAsync(text, key!);

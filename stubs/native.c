@@ -1,13 +1,4 @@
-/*
- * Stand-in for the user32 and winmm calls Speakpad makes, so it runs under Mono on Linux
- * (App.config maps user32.dll and winmm.dll to this library).
- *  SetWindowsHookEx: reads "down 163" / "up 163" lines from the file or pipe $SPEAKPAD_KEYS, calls
- *    the hook for each and logs "down 163 swallowed|passed" to $SPEAKPAD_KEYS_LOG.
- *  waveIn: the inputs are $SPEAKPAD_MICS (";"-separated, the first is the default); recording
- *    returns the 16 kHz mono WAV $SPEAKPAD_MIC_WAV; the opened device goes to $SPEAKPAD_MIC_LOG.
- *  PlaySound and SendInput append the sound's name and the typed text to $SPEAKPAD_SOUNDS and
- *    $SPEAKPAD_TYPED.
- */
+/* Stand-in for the user32 and winmm calls Speakpad makes (mapped in App.config); see README. */
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -21,7 +12,7 @@ static HookProc hook;
 static void log_line(const char *var, const char *text)
 {
     FILE *f = getenv(var) ? fopen(getenv(var), "a") : NULL;
-    if (f) { fputs(text, f); fclose(f); }
+    if (f) fputs(text, f), fclose(f);
 }
 
 static void *hook_thread(void *path)
@@ -72,9 +63,7 @@ unsigned SendInput(unsigned count, const uint8_t *inputs, int size)
 
 int PlaySound(const char *sound, void *module, uint32_t flags)
 {
-    char out[128];
-    snprintf(out, sizeof out, "%s\n", sound);
-    log_line("SPEAKPAD_SOUNDS", out);
+    log_line("SPEAKPAD_SOUNDS", sound), log_line("SPEAKPAD_SOUNDS", "\n");
     return 1;
 }
 
@@ -115,7 +104,6 @@ int waveInOpen(FILE **h, int device, const void *format, uintptr_t cb, uintptr_t
     return *h ? 0 : 2;
 }
 
-/* The buffer is filled with the whole WAV (up to its length) at once. */
 int waveInAddBuffer(FILE *h, WaveHdr *hdr, unsigned size)
 {
     hdr->recorded = (uint32_t)fread(hdr->data, 1, hdr->length, h);

@@ -1,10 +1,5 @@
-"""Local stand-ins (python3, stdlib) for the servers Speakpad talks to: python3 stubs/servers.py
-- 8401 model server (SPEAKPAD_MODEL_URL): GET /ggml-*.bin gives a tiny random-weight whisper.cpp
-  model whose vocabulary is English words; anything else is 404.
-- 8402 licence server (SPEAKPAD_LICENSE_URL): refuses every activation.
-- 8403 Anthropic API (ANTHROPIC_BASE_URL): POST /v1/messages cleans the user text; 401 without x-api-key.
-"""
-import json, random, re, struct, threading, time
+"""Local stand-ins for Speakpad's servers: 8401 models, 8402 licence, 8403 Anthropic API (see README)."""
+import json, math, random, re, struct, threading, time
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 
 WORDS = ("hello world this is a test of the speech model we can type words into any app today quick "
@@ -20,9 +15,7 @@ def make_model():
         out.append(struct.pack("<I", len(word)) + word)
 
     def t(name, dims, f16=False, keep=None):
-        count = 1
-        for d in dims:
-            count *= d
+        count = math.prod(dims)
         values = [rnd.uniform(-1, 1) if keep is None or i < keep else 0.0 for i in range(count)]
         out.append(struct.pack("<3i%di" % len(dims), len(dims), len(name), int(f16), *dims) + name.encode())
         out.append(struct.pack("<%d%s" % (count, "ef"[not f16]), *values))
@@ -74,15 +67,13 @@ class Handler(BaseHTTPRequestHandler):
         self.send(200, Handler.model)
 
     def do_POST(self):
-        body = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}")
+        body = self.rfile.read(int(self.headers.get("Content-Length", 0)))
         if self.server.server_port == 8402:
             return self.send(403, json.dumps({"error": "This license key isn't valid."}).encode())
         if not self.headers.get("x-api-key"):
             return self.send(401, b'{"type":"error","error":{"type":"authentication_error","message":"no x-api-key"}}')
-        content = body["messages"][-1]["content"]
-        if isinstance(content, list):
-            content = "".join(b.get("text", "") for b in content)
-        text = clean(content)
+        body = json.loads(body)
+        text = clean(body["messages"][-1]["content"])
         self.send(200, json.dumps({"id": "msg_local", "type": "message", "role": "assistant", "model": body["model"],
                                    "content": [{"type": "text", "text": text}], "stop_reason": "end_turn",
                                    "stop_sequence": None, "usage": {"input_tokens": 1, "output_tokens": 1}}).encode())
