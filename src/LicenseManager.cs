@@ -95,6 +95,6 @@ public sealed class LicenseManager
     public static void OpenUrl(string url)
     {
         try { Process.Start(new ProcessStartInfo(url) { UseShellExecute = true })?.Dispose(); }
-        catch { }
+        catch { try { Process.Start("xdg-open", url)?.Dispose(); } catch { } }   // Mono's shell never reaches xdg-open
     }
 }
