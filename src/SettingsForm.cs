@@ -279,12 +279,12 @@ sealed class SettingsForm : Form
     /// <summary>Stacks controls vertically that each start on a new line, inside a titled group.</summary>
     static GroupBox Section(string title, params Control[] controls)
     {
-        // Sizes itself to its children and fills the group box, so each section grows with its
+        // Sizes itself to its children at the top of the group box, so each section grows with its
         // content.
         var body = new FlowLayoutPanel
         {
             FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true,
-            AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Fill, Padding = new Padding(4),
+            AutoSizeMode = AutoSizeMode.GrowAndShrink, Dock = DockStyle.Top, Padding = new Padding(4),
         };
         foreach (var c in controls)
         {
